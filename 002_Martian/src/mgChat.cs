@@ -1,0 +1,51 @@
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Martian
+{
+    /// <summary>In-room chat: a line ending the edit is sent, chat commands go to Admin first.</summary>
+    public class mgChat : MonoBehaviour
+    {
+        public static mgChat s;
+
+        public InputField inputField;
+        public Text messagesText;
+        public int maxLines = 8;
+
+        readonly List<string> lines = new List<string>();
+
+        void Awake()
+        {
+            s = this;
+        }
+
+        void Start()
+        {
+            inputField.onEndEdit.AddListener(text => SendChat(PhotonTargets.All));
+        }
+
+        void Update()
+        {
+            messagesText.text = string.Join("\n", lines);
+        }
+
+        public void addMessage(string nickname, string message)
+        {
+            lines.Add(nickname + ": " + message);
+            if (lines.Count > maxLines)
+                lines.RemoveAt(0);
+        }
+
+        public void SendChat(PhotonTargets targets)
+        {
+            string text = inputField.text.Trim();
+            if (text.Length == 0 || !Game.s.hasClient)
+                return;
+            inputField.text = "";
+            if (Admin.processChatCmd(text))
+                return;
+            Game.s.client.netPlayer.photonView.RPC("ReceiveProtectedChatMessage", targets, phpLogin.formNickname, text);
+        }
+    }
+}
