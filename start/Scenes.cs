@@ -150,10 +150,10 @@ namespace Start
             Btn("Play", menu.garagePanel.transform).onClick.AddListener(() => MainMenu.s.loadChosenMap());
             Btn("Back", menu.garagePanel.transform).onClick.AddListener(() => GarageUI.s.exitToLobby());
 
-            SuperChat chat = Obj("LobbyChat", c, typeof(SuperChat)).GetComponent<SuperChat>();
+            SuperChat chat = Add<SuperChat>("LobbyChat", null);
             chat.inputField = Field("Input", chat.transform);
             chat.msgBtnsParentTF = Obj("Messages", chat.transform).transform;
-            chat.msgBtnPrefab = Add<MsgBtn>("MsgBtn", prefabs);
+            chat.msgBtnPrefab = Add<MsgBtn>("MsgBtn", Inactive(Obj("Prefabs", chat.transform)).transform);
             chat.msgBtnPrefab.label = Txt("Text", chat.msgBtnPrefab.transform);
             chat.msgBtnPrefab.banBtn = Btn("Ban", chat.msgBtnPrefab.transform);
         }

@@ -8,7 +8,8 @@ namespace Martian
 {
     /// <summary>
     /// Lobby chat through the server's chat.php: fetched every refreshSeconds while logged in, each
-    /// line shown as a MsgBtn. isMod comes from the server's answer for this account.
+    /// line shown as a MsgBtn. isMod comes from the server's answer for this account. It is kept
+    /// across scenes; a copy in a reloaded menu is dropped.
     /// </summary>
     public class SuperChat : MonoBehaviour
     {
@@ -39,7 +40,13 @@ namespace Martian
 
         void Awake()
         {
+            if (s && s != this)
+            {
+                Destroy(gameObject);
+                return;
+            }
             s = this;
+            DontDestroyOnLoad(gameObject);
         }
 
         void Start()

@@ -424,10 +424,10 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Destroys every object and clears the clocks and quit flag (for tests).</summary>
+        /// <summary>Destroys every object but the loader's and clears the quit flag (for tests).</summary>
         public static void Reset()
         {
-            foreach (GameObject go in gameObjects.ToArray()) DestroyNow(go);
+            foreach (GameObject go in gameObjects.ToArray()) if (go.name != "BepInEx_Manager") DestroyNow(go);
             pendingDestroy.Clear();
             delayedDestroy.Clear();
             coroutines.Clear();
