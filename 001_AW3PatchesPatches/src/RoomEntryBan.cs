@@ -88,7 +88,7 @@ namespace AW3Patches.Patches
                 btn.interactable = false;
                 // Only the first Text under each button gets the label; any other captions keep
                 // their text.
-                Text txt = btn.GetComponentInChildren<Text>();
+                Text txt = btn.GetComponentInChildren<Text>(true);
                 if (txt != null)
                 {
                     txt.text = label;

@@ -30,9 +30,10 @@ namespace Martian
                 updateRoomListing();
         }
 
+        /// <summary>Shows the content of the Lobby, Find, Leaders and News tabs; other tabs leave it as it is.</summary>
         public void setTab(string tabName)
         {
-            if (!phpLogin.logged)
+            if (!phpLogin.logged || !(tabName is "Lobby" or "Find" or "Leaders" or "News"))
                 return;
             SplashUI ui = SplashUI.s;
             ui.panel_RoomListing.SetActive(tabName == "Lobby");
