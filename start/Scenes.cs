@@ -203,7 +203,9 @@ namespace Start
             hud.playerPrefab = Obj("Player", prefabs, typeof(PhotonView), typeof(mgNetPlayer), typeof(Player), typeof(PlayerEntity), typeof(HackOff));
 
             SetList(Obj("BattleHud", c, typeof(GameStateExclusiveObj)).GetComponent<GameStateExclusiveObj>(), "includeStates", GameState.Battle, GameState.Started);
-            SetList(Obj("OfflineNotice", c, typeof(GameStateExclusiveObj)).GetComponent<GameStateExclusiveObj>(), "includeNetStatus", NetStatus.Disconnected);
+            var offline = Obj("OfflineNotice", c, typeof(GameStateExclusiveObj)).GetComponent<GameStateExclusiveObj>();
+            SetList(offline, "includeNetStatus", NetStatus.Disconnected);
+            SetList(offline, "excludeNetStatus", NetStatus.Connected, NetStatus.InLobby, NetStatus.InRoom);
 
             mgChat chat = Add<mgChat>("Chat", c);
             chat.inputField = Field("Input", chat.transform);
