@@ -71,8 +71,6 @@ public class Room : RoomInfo
 public class RoomOptions
 {
     public byte MaxPlayers;
-    public bool IsVisible = true;
-    public bool IsOpen = true;
     public ExitGames.Client.Photon.Hashtable CustomRoomProperties = new ExitGames.Client.Photon.Hashtable();
 }
 
@@ -168,7 +166,6 @@ public static class PhotonNetwork
     public static bool insideLobby => connectionStateDetailed == ClientState.JoinedLobby;
     public static bool inRoom => room != null;
     public static bool isMasterClient => room != null && room.master == player;
-    public static PhotonPlayer masterClient => room?.master;
     public static PhotonPlayer[] playerList => room != null ? room.players.ToArray() : new[] { player };
     public static string playerName { get { return player.NickName; } set { player.NickName = value; } }
 
@@ -299,8 +296,6 @@ public static class PhotonNetwork
         return true;
     }
 
-    public static void SetPlayerCustomProperties(ExitGames.Client.Photon.Hashtable customProperties) => player.SetCustomProperties(customProperties);
-
     public static int GetPing() => connected ? PhotonCloud.Ping : 0;
 }
 
@@ -310,6 +305,4 @@ namespace Photon
     {
         public PhotonView photonView => GetComponent<PhotonView>();
     }
-
-    public class PunBehaviour : MonoBehaviour { }
 }

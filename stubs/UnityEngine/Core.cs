@@ -77,7 +77,6 @@ namespace UnityEngine
     public struct Resolution
     {
         public int width, height;
-        public override string ToString() => width + " x " + height;
     }
 
     public static class Mathf
@@ -92,8 +91,7 @@ namespace UnityEngine
 
     public static class Random
     {
-        static System.Random rng = new System.Random();
-        public static void InitState(int seed) => rng = new System.Random(seed);
+        static readonly System.Random rng = new System.Random();
         public static float value => (float)rng.NextDouble();
         public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);
         public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);
@@ -166,7 +164,6 @@ namespace UnityEngine
             Values.TryGetValue(key, out JsonElement e) && e.ValueKind == JsonValueKind.Number ? e.GetInt32() : defaultValue;
         public static string GetString(string key, string defaultValue = "") =>
             Values.TryGetValue(key, out JsonElement e) && e.ValueKind == JsonValueKind.String ? e.GetString() : defaultValue;
-        public static bool HasKey(string key) => Values.ContainsKey(key);
         public static void SetInt(string key, int value) => Set(key, value);
         public static void SetString(string key, string value) => Set(key, value);
 
@@ -202,7 +199,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         Material _material;
-        public bool enabled = true;
         public Material material { get { return _material ?? (_material = new Material()); } set { _material = value; } }
     }
 
@@ -246,13 +242,11 @@ namespace UnityEngine
     {
         public AudioClip clip;
         public readonly List<AudioClip> played = new List<AudioClip>();
-        public bool isPlaying { get; private set; }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void Play() => played.Add(clip);
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public void Play() { isPlaying = true; played.Add(clip); }
-
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public void Play(ulong delay) { isPlaying = true; played.Add(clip); }
+        public void Play(ulong delay) => played.Add(clip);
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void PlayOneShot(AudioClip clip) => played.Add(clip);

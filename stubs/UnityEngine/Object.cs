@@ -162,7 +162,6 @@ namespace UnityEngine
         internal virtual void Attach(GameObject go) { gameObject = go; }
 
         public override string name { get { return gameObject.name; } set { gameObject.name = value; } }
-        public string tag { get { return gameObject.tag; } set { gameObject.tag = value; } }
 
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T GetComponent<T>() => gameObject.GetComponent<T>();

@@ -144,7 +144,6 @@ namespace UnityEngine
         Task task;
         public string error;
         public byte[] bytes = new byte[0];
-        public long responseCode;
 
         public void Start(HttpRequestMessage request)
         {
@@ -153,9 +152,8 @@ namespace UnityEngine
                 try
                 {
                     using HttpResponseMessage response = await client.SendAsync(request);
-                    responseCode = (long)response.StatusCode;
                     bytes = await response.Content.ReadAsByteArrayAsync();
-                    if (!response.IsSuccessStatusCode) error = "HTTP/1.1 " + responseCode + " " + response.ReasonPhrase;
+                    if (!response.IsSuccessStatusCode) error = "HTTP/1.1 " + (int)response.StatusCode + " " + response.ReasonPhrase;
                 }
                 catch (Exception e)
                 {
@@ -173,11 +171,9 @@ namespace UnityEngine
 
         public WWW(string url)
         {
-            this.url = url;
             call.Start(new HttpRequestMessage(HttpMethod.Get, url));
         }
 
-        public string url { get; }
         public bool isDone => call.isDone;
         public string error => isDone ? call.error : null;
         public float progress => isDone ? 1f : 0f;
@@ -193,13 +189,12 @@ namespace UnityEngine.Networking
     public class DownloadHandler
     {
         internal HttpCall call;
-        public byte[] data => call.bytes;
         public string text => Encoding.UTF8.GetString(call.bytes);
     }
 
     public class UnityWebRequestAsyncOperation : AsyncOperation { }
 
-    public class UnityWebRequest : IDisposable
+    public class UnityWebRequest
     {
         readonly HttpCall call = new HttpCall();
         readonly HttpRequestMessage request;
@@ -215,7 +210,6 @@ namespace UnityEngine.Networking
         public DownloadHandler downloadHandler { get; }
         public bool isDone => call.isDone;
         public string error => isDone ? call.error : null;
-        public long responseCode => call.responseCode;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static UnityWebRequest Post(string uri, WWWForm formData)
@@ -231,7 +225,5 @@ namespace UnityEngine.Networking
             call.Start(request);
             return new UnityWebRequestAsyncOperation { done = () => call.isDone };
         }
-
-        public void Dispose() { }
     }
 }
