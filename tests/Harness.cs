@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -30,6 +31,12 @@ namespace Tests
         public static readonly string CrashLogPath = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "ExitCrashDiagnostic.log");
         public static Server Server;
         public static Store Store => Server.Store;
+
+        /// <summary>A copy of the requests the server has seen, taken under the lock its handlers hold.</summary>
+        public static System.Collections.Generic.List<(string endpoint, System.Collections.Generic.Dictionary<string, string> form)> Received
+        {
+            get { lock (Store) return Store.received.ToList(); }
+        }
         public static string Url;
 
         class Tee : TextWriter

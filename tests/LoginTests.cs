@@ -84,7 +84,7 @@ namespace Tests
         public void P13_LoginFormCarriesAsmHashAndSubVersion()
         {
             H.Guest();
-            var form = H.Store.received.Last(r => r.endpoint == "login.php").form;
+            var form = H.Received.Last(r => r.endpoint == "login.php").form;
             string hash = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(typeof(Game).Assembly.Location))).ToLowerInvariant();
             Assert.Equal(hash, form["asmHash"]);
             Assert.Equal("20260918_1800", form["subVersion"]);
@@ -100,7 +100,7 @@ namespace Tests
             Assert.Equal(nickname, PlayerPrefs.GetString("nickname"));
             H.Until(() => H.Store.Find("symbols").nickname == nickname);
             H.Frames(1);
-            Assert.Single(H.Store.received, r => r.endpoint == "playerUpdate.php");
+            Assert.Single(H.Received, r => r.endpoint == "playerUpdate.php");
         }
 
         [Fact]
@@ -110,7 +110,7 @@ namespace Tests
             H.Guest();
             Assert.True(NicknameValidation.IsValid(phpLogin.formNickname));
             H.Frames(1);
-            Assert.DoesNotContain(H.Store.received, r => r.endpoint == "playerUpdate.php");
+            Assert.DoesNotContain(H.Received, r => r.endpoint == "playerUpdate.php");
         }
 
         [Fact]
@@ -140,7 +140,7 @@ namespace Tests
             H.Guest();
             Assert.Equal(H.Url, GameData.s.settings.host);
             Assert.Equal(H.Url + "playerUpdate.php", phpLogin.URL_playerUpdate);
-            Assert.Equal(new[] { "getPhotonAppID.php", "login.php" }, H.Store.received.Select(r => r.endpoint).Take(2));
+            Assert.Equal(new[] { "getPhotonAppID.php", "login.php" }, H.Received.Select(r => r.endpoint).Take(2));
         }
     }
 }

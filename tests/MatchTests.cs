@@ -154,15 +154,19 @@ namespace Tests
                 me.transform.position += new Vector3(1, 0, 0);
                 H.Frames(0.05f);
             }
-            H.Until(() => H.Store.received.Any(r => r.form.ContainsKey("mDist")));
-            var form = H.Store.received.First(r => r.form.ContainsKey("mDist")).form;
+            // Frames stop at each round's end until its ping has arrived, so pings arrive in order.
+            bool Pinged(int n) => System.Threading.SpinWait.SpinUntil(() => H.Received.Count(r => r.form.ContainsKey("mDist")) == n, 5000);
+            H.Until(() => Game.s.gameState == GameState.Results);
+            Assert.True(Pinged(1));
+            var form = H.Received.First(r => r.form.ContainsKey("mDist")).form;
             Assert.Equal("30.0", form["mDmgDealt"]);
             Assert.Equal("10.0", form["mDmgTaken"]);
             Assert.Equal(20f, float.Parse(form["mDist"], CultureInfo.InvariantCulture), 0);
             Assert.Equal(50f, float.Parse(form["mMaxSpd"], CultureInfo.InvariantCulture), 0);
             Assert.True(float.Parse(form["pRatioFixed"], CultureInfo.InvariantCulture) > 0);
-            H.Until(() => H.Store.received.Count(r => r.form.ContainsKey("mDist")) == 2);
-            form = H.Store.received.Last(r => r.form.ContainsKey("mDist")).form;
+            H.Until(() => Game.s.round == 2 && Game.s.gameState == GameState.Results);
+            Assert.True(Pinged(2));
+            form = H.Received.Last(r => r.form.ContainsKey("mDist")).form;
             Assert.Equal(new[] { "0.0", "0.0", "0.0" }, new[] { form["mDmgDealt"], form["mDmgTaken"], form["mDist"] });
         }
 

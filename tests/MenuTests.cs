@@ -102,7 +102,7 @@ namespace Tests
             field.onEndEdit.Invoke(field.text);
             H.Until(() => H.Store.Find("pilot").nickname == fixedName);
             H.Frames(1);
-            Assert.Single(H.Store.received, r => r.endpoint == "playerUpdate.php");
+            Assert.Single(H.Received, r => r.endpoint == "playerUpdate.php");
         }
 
         [Fact]
