@@ -65,10 +65,7 @@ namespace Tests
         public static void Reset(Action<Store> seed = null)
         {
             Server?.Dispose();
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
-            listener.Stop();
+            Url = FreeUrl();
             Store store = Store.Load(Path.Combine(AppContext.BaseDirectory, "seed.json"));
             seed?.Invoke(store);
             Server = new Server(store, Url);
@@ -88,6 +85,15 @@ namespace Tests
             QualitySettings.shadowDistance = 150;
             Application.persistentDataPath = Path.Combine(Root, Guid.NewGuid().ToString("N"));
             lock (log) log.Clear();
+        }
+
+        public static string FreeUrl()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return "http://127.0.0.1:" + port + "/";
         }
 
         public static string Ban(int hours) => DateTime.UtcNow.AddHours(hours).ToString("yyyyMMdd HH:mm:ss");

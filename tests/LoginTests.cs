@@ -64,7 +64,7 @@ namespace Tests
         static string Answering(string text)
         {
             var listener = new HttpListener();
-            string url = H.Url.Replace(":" + new Uri(H.Url).Port, ":" + (new Uri(H.Url).Port + 1));
+            string url = H.FreeUrl();
             listener.Prefixes.Add(url);
             listener.Start();
             Task.Run(async () =>

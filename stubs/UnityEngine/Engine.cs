@@ -170,11 +170,16 @@ namespace UnityEngine
         public static void Broadcast(string methodName, params object[] args)
         {
             foreach (MonoBehaviour mb in behaviours.ToArray())
-            {
-                if (!mb || !mb.isActiveAndEnabled) continue;
-                MethodInfo m = FindMethod(mb.GetType(), methodName, args.Length == 0 ? -1 : args.Length);
-                if (m != null) Call(mb, m, m.GetParameters().Length == args.Length ? args : null);
-            }
+                if (mb && mb.isActiveAndEnabled) Send(mb, methodName, args);
+        }
+
+        /// <summary>Calls the named method with the arguments, or with none where it takes none; false when it has no such method.</summary>
+        internal static bool Send(MonoBehaviour mb, string methodName, object[] args)
+        {
+            MethodInfo m = FindMethod(mb.GetType(), methodName, args.Length == 0 ? -1 : args.Length);
+            if (m == null) return false;
+            Call(mb, m, m.GetParameters().Length == args.Length ? args : null);
+            return true;
         }
 
         internal static void ComponentAdded(Component c)

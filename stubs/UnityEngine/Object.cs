@@ -4,7 +4,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -143,12 +142,7 @@ namespace UnityEngine
         {
             bool received = false;
             foreach (MonoBehaviour mb in GetComponents<MonoBehaviour>())
-            {
-                MethodInfo m = Engine.FindMethod(mb.GetType(), methodName, value == null ? -1 : 1);
-                if (m == null) continue;
-                received = true;
-                Engine.Call(mb, m, m.GetParameters().Length == 1 ? new[] { value } : null);
-            }
+                received |= Engine.Send(mb, methodName, value == null ? new object[0] : new[] { value });
             if (!received) Debug.LogError("SendMessage " + methodName + " has no receiver!");
         }
 
