@@ -44,9 +44,14 @@ namespace Tests
             Assert.Equal("Servers are down for maintenance", LoginPanel.s.txtInfo.text);
 
             H.Reset(store => store.newestVersion = 162);
+            PlayerPrefs.SetString("login", "pilot");
             UnityEngine.SceneManagement.SceneManager.LoadScene("Menu");
             H.Until(() => LoginPanel.s && LoginPanel.s.txtInfo.text.Length > 0);
+            SplashUI.s.bPlayAsGuest.onClick.Invoke();
+            H.Frames(1);
             Assert.Contains("Please download version: 162", LoginPanel.s.txtInfo.text);
+            Assert.False(phpLogin.logged);
+            Assert.DoesNotContain(H.Received, r => r.endpoint == "login.php");
 
             foreach (var (host, error) in new[] { (Answering("no tilde here"), "Malformed photon region data"), ("http://127.0.0.1:1/", "Connection refused") })
             {

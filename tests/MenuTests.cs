@@ -152,6 +152,24 @@ namespace Tests
         }
 
         [Fact]
+        public void G1_RoomsListedWhileTheirPanelIsHiddenAreLabelledAndJoin()
+        {
+            PhotonCloud.AddRoom("Early", "160", 10, "Host");
+            H.Guest();
+            SplashUI ui = SplashUI.s;
+            ui.bFind.onClick.Invoke();
+            PhotonCloud.AddRoom("Late", "160", 2, "Other host");
+            H.Frames(0.1f);
+            ui.bLobby.onClick.Invoke();
+            H.Frames(0.1f);
+            Button[] rooms = ui.roomBtnsParentTF.GetComponentsInChildren<Button>();
+            Assert.Equal(new[] { "Early  1/10", "Late  1/2" }, rooms.Select(Label));
+            rooms[1].onClick.Invoke();
+            H.Until(() => GarageUI.s != null);
+            Assert.Equal("Late", PhotonNetwork.room.Name);
+        }
+
+        [Fact]
         public void P24_RoomEntryBanBlocksJoinAndCreateAndLabelsTheButtons()
         {
             string until = H.Ban(1);
@@ -160,18 +178,22 @@ namespace Tests
             PhotonCloud.AddRoom("Open room", "160", 10, "Host");
             H.Until(() => SplashUI.s.roomBtnsParentTF.childCount == 1);
             H.Frames(0.1f);
-            var buttons = SplashUI.s.roomBtnsParentTF.GetComponentsInChildren<Button>().Concat(SplashUI.s.panel_createRoom.GetComponentsInChildren<Button>(true));
-            Assert.All(buttons, b =>
+            void AssertBanned(Button[] buttons) => Assert.All(buttons, b =>
             {
                 Assert.False(b.interactable);
                 Assert.Equal("Room Entry Ban until " + until, Label(b));
             });
+            AssertBanned(SplashUI.s.roomBtnsParentTF.GetComponentsInChildren<Button>());
+            SplashUI.s.bFind.onClick.Invoke();
+            AssertBanned(SplashUI.s.panel_createRoom.GetComponentsInChildren<Button>());
             MainMenu.s.joinRoom("Open room", "Arena", 0, false);
             MainMenu.s.createRoom(0);
             H.Frames(0.5f);
             Assert.False(PhotonNetwork.inRoom);
 
             PlayerBanState.RoomEntry.Expires = H.Ban(-1);
+            SplashUI.s.bLobby.onClick.Invoke();
+            H.Frames(0.1f);
             SplashUI.s.roomBtnsParentTF.GetComponentInChildren<Button>().onClick.Invoke();
             H.Until(() => GarageUI.s != null);
             Assert.Equal("Open room", PhotonNetwork.room.Name);

@@ -88,7 +88,7 @@ namespace AW3Patches.Patches
                 btn.interactable = false;
                 // Only the first Text under each button gets the label; any other captions keep
                 // their text.
-                Text txt = btn.GetComponentInChildren<Text>(true);
+                Text txt = btn.GetComponentInChildren<Text>();
                 if (txt != null)
                 {
                     txt.text = label;

@@ -30,7 +30,10 @@ namespace Martian
                 updateRoomListing();
         }
 
-        /// <summary>Shows the content of the Lobby, Find, Leaders and News tabs; other tabs leave it as it is.</summary>
+        /// <summary>
+        /// Shows the content of the Lobby, Find, Leaders and News tabs; other tabs leave it as it is.
+        /// Showing a tab with room or create-room buttons rebuilds the listing.
+        /// </summary>
         public void setTab(string tabName)
         {
             if (!phpLogin.logged || !(tabName is "Lobby" or "Find" or "Leaders" or "News"))
@@ -40,6 +43,8 @@ namespace Martian
             ui.panel_createRoom.SetActive(tabName == "Find");
             ui.panel_leaders.SetActive(tabName == "Leaders");
             ui.panel_news.SetActive(tabName == "News");
+            if (tabName is "Lobby" or "Find")
+                updateRoomListing();
         }
 
         public void updateGUI()
@@ -78,7 +83,7 @@ namespace Martian
                 int mapIndex = room.CustomProperties["map"] is int m ? m : 0;
                 bool isFull = room.PlayerCount >= room.MaxPlayers;
                 GameObject btn = Instantiate(ui.roomBtnPrefab, ui.roomBtnsParentTF);
-                btn.GetComponentInChildren<Text>().text = room.Name + "  " + room.PlayerCount + "/" + room.MaxPlayers;
+                btn.GetComponentInChildren<Text>(true).text = room.Name + "  " + room.PlayerCount + "/" + room.MaxPlayers;
                 btn.GetComponent<Button>().onClick.AddListener(() => joinRoom(room.Name, mapSceneNames[mapIndex], mapIndex, isFull));
             }
             updateGUI();

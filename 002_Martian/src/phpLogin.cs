@@ -72,13 +72,13 @@ namespace Martian
 
             StartCoroutine(getPhotonAppID());
 
-            // A saved account logs in again on its own.
+            // A saved account logs in again on its own, once the AppID has come.
             string savedLogin = PlayerPrefs.GetString("login");
             if (!logged && savedLogin.Length > 0)
             {
                 isGuest = false;
                 formLogin = savedLogin;
-                StartCoroutine(Login());
+                StartCoroutine(loginOnceAppID());
             }
         }
 
@@ -150,7 +150,19 @@ namespace Martian
             isGuest = true;
             formLogin = "guest" + UnityEngine.Random.Range(100000, 1000000);
             formNickname = PlayerPrefs.GetString("nickname", formLogin);
-            StartCoroutine(Login());
+            StartCoroutine(loginOnceAppID());
+        }
+
+        /// <summary>Logs in once the AppID has come; without it (old version, server message, connection error) nothing is posted.</summary>
+        IEnumerator loginOnceAppID()
+        {
+            while (!hasPhotonAppID)
+            {
+                if (isUnableToConnect)
+                    yield break;
+                yield return null;
+            }
+            yield return Login();
         }
 
         public IEnumerator Login()
