@@ -172,7 +172,6 @@ namespace Start
             optimizer.advancedWater = Obj("AdvancedWater", null);
             optimizer.simpleWater = Inactive(Obj("SimpleWater", null));
             Add<ReflectionProbe>("ReflectionProbe", null);
-            Add<PauseMenuPanel>("PauseMenu", null);
 
             GameManager manager = Obj("GameManager", null, typeof(PhotonView), typeof(GameManager)).GetComponent<GameManager>();
             manager.cam = cam.GetComponent<Camera>();
@@ -200,12 +199,13 @@ namespace Start
             hud.redSpawn.position = new Vector3(-90, 0, 0);
             hud.blueSpawn = Obj("BlueSpawn", null).transform;
             hud.blueSpawn.position = new Vector3(90, 0, 0);
-            hud.playerPrefab = Obj("Player", prefabs, typeof(PhotonView), typeof(mgNetPlayer), typeof(Player), typeof(PlayerEntity), typeof(HackOff));
+            hud.playerPrefab = Obj("Player", prefabs, typeof(PhotonView), typeof(mgNetPlayer), typeof(Player), typeof(PlayerEntity), typeof(HackOff), typeof(BoxCollider));
 
             SetList(Obj("BattleHud", c, typeof(GameStateExclusiveObj)).GetComponent<GameStateExclusiveObj>(), "includeStates", GameState.Battle, GameState.Started);
             var offline = Obj("OfflineNotice", c, typeof(GameStateExclusiveObj)).GetComponent<GameStateExclusiveObj>();
             SetList(offline, "includeNetStatus", NetStatus.Disconnected);
             SetList(offline, "excludeNetStatus", NetStatus.Connected, NetStatus.InLobby, NetStatus.InRoom);
+            SetList(offline, "excludeStates", Enum.GetValues<GameState>());
 
             mgChat chat = Add<mgChat>("Chat", c);
             chat.inputField = Field("Input", chat.transform);
@@ -226,11 +226,14 @@ namespace Start
 
             GraphicsPanel graphics = Add<GraphicsPanel>("GraphicsPanel", c);
             graphics.panel = Inactive(Obj("Panel", graphics.transform));
-            graphics.toggleBtnsContainer = Obj("Toggles", graphics.transform).transform;
+            graphics.toggleBtnsContainer = Obj("Toggles", graphics.panel.transform).transform;
             foreach (string option in new[] { "Shadows", "Trees", "Details", "Reflections", "HD Water", "Ripples" })
                 Txt("Val", Btn(option, graphics.toggleBtnsContainer).transform, "ON");
-            graphics.btnContinue = Btn("Continue", graphics.transform);
+            graphics.btnContinue = Btn("Continue", graphics.panel.transform);
             graphics.OnClose.AddListener(() => graphics.panel.SetActive(false));
+
+            Transform pause = Obj("PauseMenu", c, typeof(PauseMenuPanel)).transform;
+            Btn("Graphics", pause).onClick.AddListener(() => graphics.panel.SetActive(true));
         }
 
         static void SetList<T>(GameStateExclusiveObj obj, string field, params T[] values) =>

@@ -15,38 +15,42 @@ namespace Tests
         public MapTests() => H.Reset();
 
         [Fact]
-        public void G2_FlagIsGrabbedFollowsItsCarrierDropsHomeAndTimesOut()
+        public void G2_TouchingTheEnemyFlagGrabsItThenItFollowsAndTimesOutHome()
         {
             Plugin.RoundTimeOverrideSeconds.Value = 1000;
             H.Guest();
             H.Match();
-            Flag flag = Object.FindObjectsOfType<Flag>().Single(f => f.teamName == TeamName.Blue);
+            Flag[] flags = Object.FindObjectsOfType<Flag>();
+            Flag own = flags.Single(f => f.teamName == TeamName.Red), flag = flags.Single(f => f.teamName == TeamName.Blue);
             Vector3 home = flag.tf.position;
             Transform indicator = Camera.main.transform.Find("carryFlag-blue");
             PlayerEntity carrier = Game.s.client.GetComponent<PlayerEntity>();
             Game.s.client.soldier = true;
 
-            flag.attachTo(carrier, "test");
+            carrier.tf.position = own.tf.position;
+            H.Frames(0.1f);
+            Assert.Null(carrier.flagAttached);
+            carrier.tf.position = home;
+            H.Frames(0.1f);
+            Assert.Same(flag, carrier.flagAttached);
             Assert.Equal(new Vector3(0.5f, 0.5f, 0.5f), flag.tf.localScale);
             Assert.False(flag.icon.activeSelf);
             Assert.False(flag.tf.Find("Trail").gameObject.activeSelf);
             Assert.True(indicator.gameObject.activeSelf);
-            Assert.Same(flag, carrier.flagAttached);
             Assert.Contains("rpcGrabFlag(blue) -> Others", PhotonCloud.SentRpcs);
             carrier.tf.position = new Vector3(10, 0, 5);
             H.Frames(0.1f);
             Assert.Equal(new Vector3(10, 2, 5), flag.tf.position);
 
-            flag.drop("test");
+            H.Until(() => Game.s.informText.text == "Blue Flag has Returned To Base!", 201f);
             Assert.Equal(home, flag.tf.position);
             Assert.Equal(Vector3.one, flag.tf.localScale);
             Assert.True(flag.icon.activeSelf && flag.attachedToBase);
             Assert.False(indicator.gameObject.activeSelf);
             Assert.Contains("rpcDropFlag(blue) -> Others", PhotonCloud.SentRpcs);
-
-            flag.attachTo(carrier, "again");
-            H.Until(() => Game.s.informText.text == "Blue Flag has Returned To Base!", 201f);
-            Assert.True(flag.attachedToBase);
+            carrier.tf.position = home;
+            H.Frames(0.1f);
+            Assert.Null(carrier.flagAttached);
             H.Until(() => Game.s.informText.text == "You failed to deliver the Flag within 200 seconds!", 2.5f);
         }
 
@@ -58,26 +62,34 @@ namespace Tests
             Transform hud = CanvasGame.s.transform;
             GameObject battleHud = hud.Find("BattleHud").gameObject, offline = hud.Find("OfflineNotice").gameObject;
             Assert.False(battleHud.activeSelf);
-            Assert.False(offline.activeSelf);
             CanvasGame.s.chooseTeam("blue");
             Assert.True(battleHud.activeSelf);
+            Assert.False(offline.activeSelf);
             H.Until(() => Game.s.gameState == GameState.Results);
             Assert.False(battleHud.activeSelf);
+            Assert.False(offline.activeSelf);
             PhotonNetwork.Disconnect();
             H.Frames(0.1f);
             Assert.True(offline.activeSelf);
+            PhotonNetwork.ConnectUsingSettings("160");
+            H.Frames(0.1f);
+            Assert.False(offline.activeSelf);
         }
 
         [Fact]
-        public void G4_GraphicsTogglesActSaveAndApplyAfterTheOptimizerStarts()
+        public void G4_GraphicsPanelOpensFromThePauseMenuTogglesSavesAndAppliesAfterTheOptimizerStarts()
         {
             PlayerPrefs.SetString("RoomOption-TreesEnabled-Arena", "false");
             H.Guest();
             H.Match(team: null);
             H.Frames(0.1f);
             Optimizer optimizer = Optimizer.s;
-            Button Toggle(string name) => GraphicsPanel.s.toggleBtnsContainer.Find(name).GetComponent<Button>();
-            Assert.True(optimizer.t.drawTreesAndFoliage);
+            GraphicsPanel graphics = GraphicsPanel.s;
+            Button Toggle(string name) => graphics.toggleBtnsContainer.Find(name).GetComponent<Button>();
+            Assert.False(graphics.panel.activeSelf);
+            Assert.False(optimizer.t.drawTreesAndFoliage);
+            CanvasGame.s.transform.Find("PauseMenu/Graphics").GetComponent<Button>().onClick.Invoke();
+            Assert.True(graphics.panel.activeSelf);
 
             foreach (string name in new[] { "Shadows", "Trees", "Details", "Reflections", "HD Water", "Ripples" })
             {
@@ -87,7 +99,6 @@ namespace Tests
             }
             Assert.Equal(1f, QualitySettings.shadowDistance);
             Assert.False(optimizer.optimizeShadows);
-            Assert.False(optimizer.t.drawTreesAndFoliage);
             Assert.Equal(0f, optimizer.t.detailObjectDensity);
             Assert.False(Object.FindObjectOfType<ReflectionProbe>().enabled);
             Assert.False(optimizer.advancedWater.activeSelf);
@@ -97,15 +108,17 @@ namespace Tests
             Toggle("Shadows").onClick.Invoke();
             Assert.Equal(150f, QualitySettings.shadowDistance);
             Assert.Equal(4, QualitySettings.GetQualityLevel());
-            Toggle("Trees").gameObject.SetActive(false);
             Toggle("Trees").onClick.Invoke();
-            Assert.False(optimizer.t.drawTreesAndFoliage);
+            Assert.True(optimizer.t.drawTreesAndFoliage);
+            graphics.btnContinue.onClick.Invoke();
+            Assert.False(graphics.panel.activeSelf);
 
             GameManager.s.LeaveRoom(false);
             H.Until(() => MainMenu.s);
             H.Match(team: null);
             H.Frames(0.1f);
             Assert.Equal(150f, QualitySettings.shadowDistance);
+            Assert.False(Optimizer.s.t.drawTreesAndFoliage);
             Assert.Equal(0f, Optimizer.s.t.detailObjectDensity);
             Assert.False(Optimizer.s.advancedWater.activeSelf);
             Assert.False(GameManager.s.cam.GetComponent<LuxWater_ProjectorRenderer>().enabled);

@@ -14,6 +14,7 @@ namespace Martian
         public Vector3 flagPos = new Vector3(0, 2, 0);
         public float health = 100f;
         public float maxHealth = 100f;
+        public float flagRegrabDelay = 3f;
 
         Vector3 lastPos;
 
@@ -30,6 +31,14 @@ namespace Martian
         {
             curVelMag = Vector3.Distance(tf.position, lastPos) / Time.fixedDeltaTime;
             lastPos = tf.position;
+        }
+
+        /// <summary>The local player touching the enemy team's flag grabs it, though not again right after dropping one.</summary>
+        void OnTriggerEnter(Collider other)
+        {
+            Flag flag = other.GetComponent<Flag>();
+            if (flag && player.isClient && flag.teamName == player.enemyTeamName && Time.time - prevFlagDroppedTime > flagRegrabDelay)
+                flag.attachTo(this, "OnTriggerEnter");
         }
 
         /// <summary>Negative amounts are damage; health stays between 0 and maxHealth.</summary>

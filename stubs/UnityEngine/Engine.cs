@@ -369,6 +369,7 @@ namespace UnityEngine
                 Time.fixedTime += Time.fixedDeltaTime;
                 Time.time = Time.fixedTime;
                 Each(mb => mb.started, "FixedUpdate");
+                Triggers();
             }
             Time.time = target;
 
@@ -406,6 +407,37 @@ namespace UnityEngine
             }
             SceneManager.LoadPending();
             Time.frameCount++;
+        }
+
+        static HashSet<(Collider, Collider)> touching = new HashSet<(Collider, Collider)>();
+
+        /// <summary>
+        /// Sends OnTriggerEnter(other) to both objects when two enabled colliders start to overlap:
+        /// boxes from position and scale, no physics.
+        /// </summary>
+        static void Triggers()
+        {
+            Collider[] colliders = Object.FindObjectsOfType<Collider>().Where(c => c.enabled).ToArray();
+            var now = new HashSet<(Collider, Collider)>();
+            for (int i = 0; i < colliders.Length; i++)
+                for (int j = i + 1; j < colliders.Length; j++)
+                {
+                    Collider a = colliders[i], b = colliders[j];
+                    if (!Overlap(a.transform, b.transform)) continue;
+                    now.Add((a, b));
+                    if (touching.Contains((a, b)) || touching.Contains((b, a))) continue;
+                    foreach (var (self, other) in new[] { (a, b), (b, a) })
+                        foreach (MonoBehaviour mb in self.GetComponents<MonoBehaviour>())
+                            if (mb && mb.isActiveAndEnabled) Send(mb, "OnTriggerEnter", new object[] { other });
+                }
+            touching = now;
+        }
+
+        static bool Overlap(Transform a, Transform b)
+        {
+            Vector3 d = a.position - b.position, sa = a.lossyScale, sb = b.lossyScale;
+            return Math.Abs(d.x) * 2 < Math.Abs(sa.x) + Math.Abs(sb.x) && Math.Abs(d.y) * 2 < Math.Abs(sa.y) + Math.Abs(sb.y)
+                && Math.Abs(d.z) * 2 < Math.Abs(sa.z) + Math.Abs(sb.z);
         }
 
         static void Each(Func<MonoBehaviour, bool> when, string method)
