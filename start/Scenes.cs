@@ -234,6 +234,8 @@ namespace Start
 
             Transform pause = Obj("PauseMenu", c, typeof(PauseMenuPanel)).transform;
             Btn("Graphics", pause).onClick.AddListener(() => graphics.panel.SetActive(true));
+            Btn("Leave", pause).onClick.AddListener(() => GameManager.s.LeaveRoom(false));
+            Btn("Report", pause).onClick.AddListener(() => report.open());
         }
 
         static void SetList<T>(GameStateExclusiveObj obj, string field, params T[] values) =>

@@ -14,15 +14,6 @@ namespace Tests
     {
         public MatchTests() => H.Reset();
 
-        static Player Spawn(string nickname, PhotonPlayer owner)
-        {
-            GameObject go = Object.Instantiate(CanvasGame.s.playerPrefab);
-            go.GetComponent<PhotonView>().owner = owner;
-            Player player = go.GetComponent<Player>();
-            player.nickname = nickname;
-            return player;
-        }
-
         [Fact]
         public void P3_BreadcrumbsForRoundsResultsLeaveAndKick()
         {
@@ -47,9 +38,10 @@ namespace Tests
         {
             H.Guest();
             H.Match(team: null);
-            Player other = Spawn("Other", null);
-            other.netPlayer.photonView.RPC("ReceiveProtectedChatMessage", PhotonTargets.All, "Other", "held");
-            H.Frames(9.5f);
+            PhotonPlayer other = PhotonCloud.JoinOtherPlayer("Other", new Hashtable());
+            H.Frames(0.1f);
+            PhotonCloud.RPC(other, "ReceiveProtectedChatMessage", "Other", "held");
+            H.Frames(9.4f);
             Assert.True(CanvasGame.s.chooseTeamPanel.activeSelf);
             Assert.Equal("", mgChat.s.messagesText.text);
             Assert.Contains("blocked an incoming chat message while chooseTeamPanel is active", H.Log);
@@ -58,7 +50,7 @@ namespace Tests
             Assert.True(Game.s.hasClient);
             Assert.Equal(GameState.Battle, Game.s.gameState);
             Assert.Contains("no side chosen within 10s, auto-picking", H.Log);
-            other.netPlayer.photonView.RPC("ReceiveProtectedChatMessage", PhotonTargets.All, "Other", "shown");
+            PhotonCloud.RPC(other, "ReceiveProtectedChatMessage", "Other", "shown");
             H.Frames(0.1f);
             Assert.Equal("Other: shown", mgChat.s.messagesText.text);
         }
@@ -99,40 +91,45 @@ namespace Tests
             MainMenu.s.loadChosenMap();
             H.Until(() => CanvasGame.s && CanvasGame.s.chooseTeamPanel.activeSelf);
             CanvasGame.s.chooseTeam("blue");
-            Player offender = Spawn("Offender", owner);
-            offender.curLevel = 7;
+            Player offender = Object.FindObjectsOfType<Player>().Single(p => !p.isClient);
+            Assert.Equal("Offender", offender.nickname);
             ReportPanel panel = CanvasGame.s.transform.Find("ReportPanel").GetComponent<ReportPanel>();
+            Button report = CanvasGame.s.transform.Find("PauseMenu/Report").GetComponent<Button>();
 
-            panel.open();
+            report.onClick.Invoke();
             panel.playerBtnsContainer.GetComponentsInChildren<Button>().Single().onClick.Invoke();
             H.Frames(0.1f);
             string[] labels = panel.btnsContainer.GetComponentsInChildren<Text>().Select(t => t.text).ToArray();
-            Assert.Equal(new[] { "Is Causing Trouble", "Not Cool", "Sus", "Room Ban", "Chat Ban", "Kick" }.Select(r => "Offender - [7]\n" + r), labels);
+            Assert.Equal(new[] { "Is Causing Trouble", "Not Cool", "Sus", "Room Ban", "Chat Ban", "Kick" }.Select(r => "Offender - [0]\n" + r), labels);
             Button Pick(string reason) => panel.btnsContainer.GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<Text>().text.EndsWith(reason));
 
             Pick("Not Cool").onClick.Invoke();
             Assert.False(panel.gameObject.activeSelf);
             Assert.True(offender.reported);
-            foreach (string ban in new[] { "Room Ban", "Chat Ban", "Kick" })
+            void Confirm()
             {
                 panel.open();
                 panel.showConfirmPanel(offender);
                 H.Frames(0.1f);
+            }
+            foreach (string ban in new[] { "Room Ban", "Chat Ban" })
+            {
+                Confirm();
                 Pick(ban).onClick.Invoke();
             }
-            H.Until(() => !PhotonNetwork.playerList.Contains(owner));
+            SuperChat.s.isMod = false;
+            Confirm();
+            Assert.Equal(3, panel.btnsContainer.childCount);
+            SuperChat.s.isMod = true;
+            Confirm();
+            Pick("Kick").onClick.Invoke();
+            H.Until(() => !PhotonNetwork.playerList.Contains(owner) && offender == null);
             Assert.True(PhotonNetwork.isMasterClient);
             Assert.Equal(new[] { "banChatGame", "banRoomEntry", "kick", "notcool" }, H.Store.reports.Select(r => r["type"]).Order());
             Assert.All(H.Store.reports, r => Assert.Equal("pilot", r["reportLogin"]));
             Assert.Equal(H.Ban(1), H.Store.bans["pilot"]["banRoomEntry"].expires);
             Assert.Equal(H.Ban(24), H.Store.bans["pilot"]["banChatGame"].expires);
             Assert.Contains("ModerationReport: kick - CloseConnection(\"Offender\") sent=True", H.Log);
-
-            SuperChat.s.isMod = false;
-            panel.open();
-            panel.showConfirmPanel(offender);
-            H.Frames(0.1f);
-            Assert.Equal(3, panel.btnsContainer.childCount);
 
             Player bot = new GameObject("Bot").AddComponent<Player>();
             bot.nickname = "Bot";
@@ -145,7 +142,9 @@ namespace Tests
         {
             H.Guest();
             H.Match();
-            Player target = Spawn("Target", null);
+            PhotonCloud.JoinOtherPlayer("Target", new Hashtable());
+            H.Frames(0.1f);
+            Player target = Object.FindObjectsOfType<Player>().Single(p => p.nickname == "Target");
             PlayerEntity me = Game.s.client.GetComponent<PlayerEntity>();
             Assert.Equal(30f, Game.s.client.doDamage(target.GetComponent<PlayerEntity>(), 30f));
             me.addHealth(-10f);
@@ -164,6 +163,8 @@ namespace Tests
             Assert.Equal(20f, float.Parse(form["mDist"], CultureInfo.InvariantCulture), 0);
             Assert.Equal(50f, float.Parse(form["mMaxSpd"], CultureInfo.InvariantCulture), 0);
             Assert.True(float.Parse(form["pRatioFixed"], CultureInfo.InvariantCulture) > 0);
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => H.Received.Count(r => r.endpoint == "playerUpdate.php") == 2, 5000));
+            Assert.Equal(100, H.Store.Find(phpLogin.formLogin).xp);
             H.Until(() => Game.s.round == 2 && Game.s.gameState == GameState.Results);
             Assert.True(Pinged(2));
             form = H.Received.Last(r => r.form.ContainsKey("mDist")).form;
@@ -201,7 +202,7 @@ namespace Tests
             H.Until(() => ResultsScreen.s.mainPanel.activeSelf);
             H.Frames(0.1f);
             Transform row = ResultsScreen.s.playerResultsParentTF.GetChild(0);
-            GameManager.s.LeaveRoom(false);
+            CanvasGame.s.transform.Find("PauseMenu/Leave").GetComponent<Button>().onClick.Invoke();
             Assert.False(ResultsScreen.s.mainPanel.activeSelf);
             Assert.Contains("Results panel also still active - cleaning up", H.Log);
             Engine.Frame(0.05f);
@@ -213,12 +214,17 @@ namespace Tests
         public void P23_SentChatLinesAreLoggedButCommandsAreNot()
         {
             H.Guest();
-            H.Match();
-            foreach (string line in new[] { "hello room", "/ping", "/nosuchcommand" })
+            H.Match(team: null);
+            InputField field = mgChat.s.inputField;
+            void Type(string line)
             {
-                mgChat.s.inputField.text = line;
-                mgChat.s.SendChat(PhotonTargets.All);
+                field.text = line;
+                field.onEndEdit.Invoke(field.text);
             }
+            Type("before a side");
+            CanvasGame.s.chooseTeam("red");
+            foreach (string line in new[] { "hello room", "   ", "/ping", "/nosuchcommand" })
+                Type(line);
             H.Until(() => H.Store.roomChat.Count == 2);
             H.Frames(0.5f);
             Assert.Equal(new[] { "/nosuchcommand", "hello room" }, H.Store.roomChat.Select(f => f["myMessagesTxt"]).Order());

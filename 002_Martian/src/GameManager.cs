@@ -30,6 +30,9 @@ namespace Martian
         {
             setMyCustomProp("login", phpLogin.loggedWithIP.Length > 0 ? phpLogin.loggedWithIP : phpLogin.formLogin);
             setMyCustomProp("upgrades", PlayerPrefs.GetString("upgrades", ""));
+            foreach (PhotonPlayer other in PhotonNetwork.playerList)
+                if (!other.IsLocal)
+                    OnPhotonPlayerConnected(other);
             startClock();
             CanvasGame.s.showChooseTeam();
         }
@@ -101,6 +104,21 @@ namespace Martian
         public void OnLeftRoom()
         {
             SceneManager.LoadScene("Menu");
+        }
+
+        /// <summary>Another machine's player gets an object here, so its RPCs run on it.</summary>
+        void OnPhotonPlayerConnected(PhotonPlayer newPlayer)
+        {
+            GameObject go = Instantiate(CanvasGame.s.playerPrefab);
+            go.GetComponent<PhotonView>().owner = newPlayer;
+            go.GetComponent<Player>().nickname = newPlayer.NickName;
+        }
+
+        void OnPhotonPlayerDisconnected(PhotonPlayer otherPlayer)
+        {
+            foreach (PhotonView view in FindObjectsOfType<PhotonView>())
+                if (view.owner == otherPlayer)
+                    Destroy(view.gameObject);
         }
 
         public void setMyCustomProp(string key, object value)

@@ -22,7 +22,12 @@ namespace Martian
 
         void Start()
         {
-            inputField.onEndEdit.AddListener(text => SendChat(PhotonTargets.All));
+            // Only a line that can be sent goes through SendChat.
+            inputField.onEndEdit.AddListener(text =>
+            {
+                if (canSend(text))
+                    SendChat(PhotonTargets.All);
+            });
         }
 
         void Update()
@@ -37,10 +42,13 @@ namespace Martian
                 lines.RemoveAt(0);
         }
 
+        /// <summary>A line is sent when it is not blank and the local player has chosen a side.</summary>
+        bool canSend(string text) => text.Trim().Length > 0 && Game.s.hasClient;
+
         public void SendChat(PhotonTargets targets)
         {
             string text = inputField.text.Trim();
-            if (text.Length == 0 || !Game.s.hasClient)
+            if (!canSend(text))
                 return;
             inputField.text = "";
             if (Admin.processChatCmd(text))

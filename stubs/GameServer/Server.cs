@@ -167,7 +167,8 @@ namespace GameServer
                     else
                     {
                         if (Get(form, "nickname").Length > 0) account.nickname = Get(form, "nickname");
-                        if (int.TryParse(Get(form, "xp"), out int xp)) account.xp = xp;
+                        // XP only grows: a post with an older total leaves the credited XP.
+                        if (int.TryParse(Get(form, "xp"), out int xp) && xp > account.xp) account.xp = xp;
                     }
                     if (!json) return result;
                     var data = new Dictionary<string, object> { ["result"] = result };

@@ -104,7 +104,11 @@ public class PhotonView : UnityEngine.Behaviour
         PhotonCloud.SentRpcs.Add(methodName + "(" + string.Join(", ", parameters) + ") -> " + target);
         bool local = target != PhotonTargets.Others && target != PhotonTargets.OthersBuffered
             && (target != PhotonTargets.MasterClient || PhotonNetwork.isMasterClient);
-        if (!local) return;
+        if (local) Run(methodName, parameters);
+    }
+
+    internal void Run(string methodName, object[] parameters)
+    {
         foreach (UnityEngine.MonoBehaviour mb in GetComponents<UnityEngine.MonoBehaviour>())
         {
             var m = mb.GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
@@ -140,6 +144,23 @@ public static class PhotonCloud
         PhotonNetwork.Queue("OnPhotonPlayerConnected", player);
         return player;
     }
+
+    /// <summary>Another machine's player leaves the room the local client is in.</summary>
+    public static void LeaveOtherPlayer(PhotonPlayer player)
+    {
+        Room room = PhotonNetwork.room;
+        room.players.Remove(player);
+        if (room.master == player) room.master = room.players[0];
+        PhotonNetwork.Queue("OnPhotonPlayerDisconnected", player);
+    }
+
+    /// <summary>Another machine's player calls an RPC: it runs here on the views that player owns.</summary>
+    public static void RPC(PhotonPlayer sender, string methodName, params object[] parameters) =>
+        PhotonNetwork.Later(() =>
+        {
+            foreach (PhotonView view in UnityEngine.Object.FindObjectsOfType<PhotonView>())
+                if (view.owner == sender) view.Run(methodName, parameters);
+        });
 
     public static void Reset()
     {
@@ -180,7 +201,7 @@ public static class PhotonNetwork
     }
 
     internal static void Queue(string callback, params object[] args) => Later(() => Engine.Broadcast(callback, args));
-    static void Later(Action action) => pending.Enqueue(action);
+    internal static void Later(Action action) => pending.Enqueue(action);
 
     static void State(ClientState state, string callback)
     {
