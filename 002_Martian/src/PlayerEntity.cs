@@ -9,7 +9,7 @@ namespace Martian
         [System.NonSerialized] public Transform tf;
         [System.NonSerialized] public float curVelMag;
         [System.NonSerialized] public Flag flagAttached;
-        [System.NonSerialized] public float prevFlagDroppedTime;
+        [System.NonSerialized] public float prevFlagDroppedTime = float.NegativeInfinity;
 
         public Vector3 flagPos = new Vector3(0, 2, 0);
         public float health = 100f;
