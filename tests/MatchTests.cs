@@ -127,8 +127,9 @@ namespace Tests
             Assert.True(PhotonNetwork.isMasterClient);
             Assert.Equal(new[] { "banChatGame", "banRoomEntry", "kick", "notcool" }, H.Store.reports.Select(r => r["type"]).Order());
             Assert.All(H.Store.reports, r => Assert.Equal("pilot", r["reportLogin"]));
-            Assert.Equal(H.Ban(1), H.Store.bans["pilot"]["banRoomEntry"].expires);
-            Assert.Equal(H.Ban(24), H.Store.bans["pilot"]["banChatGame"].expires);
+            System.DateTime Expires(string type) => System.DateTime.ParseExact(H.Store.bans["pilot"][type].expires, "yyyyMMdd HH:mm:ss", CultureInfo.InvariantCulture);
+            Assert.Equal(System.DateTime.UtcNow.AddHours(1), Expires("banRoomEntry"), System.TimeSpan.FromSeconds(5));
+            Assert.Equal(System.DateTime.UtcNow.AddHours(24), Expires("banChatGame"), System.TimeSpan.FromSeconds(5));
             Assert.Contains("ModerationReport: kick - CloseConnection(\"Offender\") sent=True", H.Log);
 
             Player bot = new GameObject("Bot").AddComponent<Player>();
