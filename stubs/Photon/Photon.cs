@@ -304,8 +304,7 @@ public static class PhotonNetwork
     public static bool CloseConnection(PhotonPlayer kickPlayer)
     {
         if (!isMasterClient || kickPlayer == null || kickPlayer.IsLocal || !room.players.Contains(kickPlayer)) return false;
-        room.players.Remove(kickPlayer);
-        Queue("OnPhotonPlayerDisconnected", kickPlayer);
+        PhotonCloud.LeaveOtherPlayer(kickPlayer);
         return true;
     }
 
