@@ -55,6 +55,38 @@ namespace Tests
         }
 
         [Fact]
+        public void G2_AnotherPlayersGrabTakesTheFlagOverAndItsDropSendsItHome()
+        {
+            H.Guest();
+            H.Match();
+            Flag flag = Object.FindObjectsOfType<Flag>().Single(f => f.teamName == TeamName.Blue);
+            Vector3 home = flag.tf.position;
+            PlayerEntity client = Game.s.client.GetComponent<PlayerEntity>();
+            client.tf.position = home;
+            PhotonPlayer other = PhotonCloud.JoinOtherPlayer("Other", new ExitGames.Client.Photon.Hashtable());
+            H.Frames(0.1f);
+            PlayerEntity carrier = Object.FindObjectsOfType<Player>().Single(p => p.nickname == "Other").GetComponent<PlayerEntity>();
+            carrier.tf.position = new Vector3(10, 0, 5);
+            Assert.Same(flag, client.flagAttached);
+
+            PhotonCloud.RPC(other, "rpcGrabFlag", "blue");
+            H.Frames(0.1f);
+            Assert.Same(carrier, flag.ownerPentity);
+            Assert.Null(client.flagAttached);
+            Assert.Equal("Other grabbed blue flag!", Game.s.informText.text);
+            Assert.True(flag.icon.activeSelf && flag.tf.Find("Trail").gameObject.activeSelf);
+            Assert.Equal(new Vector3(10, 2, 5), flag.tf.position);
+            Assert.Contains("rpcDropFlag(blue) -> Others", PhotonCloud.SentRpcs);
+            Assert.Single(PhotonCloud.SentRpcs, r => r.StartsWith("rpcGrabFlag"));
+
+            PhotonCloud.RPC(other, "rpcDropFlag", "blue");
+            H.Frames(0.1f);
+            Assert.True(flag.attachedToBase);
+            Assert.Equal(home, flag.tf.position);
+            Assert.Single(PhotonCloud.SentRpcs, r => r.StartsWith("rpcDropFlag"));
+        }
+
+        [Fact]
         public void G3_ObjectsFollowTheirStateAndNetStatusLists()
         {
             H.Guest();

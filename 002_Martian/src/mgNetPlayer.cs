@@ -25,5 +25,23 @@ namespace Martian
         {
             photonView.RPC("rpcDropFlag", PhotonTargets.Others, teamNameTxt);
         }
+
+        /// <summary>Another machine's player grabbed that team's flag.</summary>
+        [PunRPC]
+        void rpcGrabFlag(string teamNameTxt)
+        {
+            teamFlag(teamNameTxt).attachTo(GetComponent<PlayerEntity>(), "rpcGrabFlag");
+        }
+
+        /// <summary>Another machine's player dropped that team's flag.</summary>
+        [PunRPC]
+        void rpcDropFlag(string teamNameTxt)
+        {
+            Flag flag = teamFlag(teamNameTxt);
+            if (flag.ownerPentity == GetComponent<PlayerEntity>())
+                flag.drop("rpcDropFlag");
+        }
+
+        static Flag teamFlag(string teamNameTxt) => System.Array.Find(FindObjectsOfType<Flag>(), f => f.teamNameTxt == teamNameTxt);
     }
 }
