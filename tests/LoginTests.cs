@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
@@ -53,7 +54,9 @@ namespace Tests
             Assert.False(phpLogin.logged);
             Assert.DoesNotContain(H.Received, r => r.endpoint == "login.php");
 
-            foreach (var (host, error) in new[] { (Answering("no tilde here"), "Malformed photon region data"), ("http://127.0.0.1:1/", "Connection refused") })
+            string twoFields = string.Join("~", new HttpClient().GetStringAsync(phpLogin.URL_getPhotonAppID).Result.Split('~').Take(2));
+            foreach (var (host, error) in new[] { (Answering("no tilde here"), "Malformed photon region data"), (Answering(twoFields), "Malformed photon region data"),
+                ("http://127.0.0.1:1/", "Connection refused") })
             {
                 H.Reset();
                 Plugin.TestServerHost.Value = host;

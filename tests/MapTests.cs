@@ -74,7 +74,7 @@ namespace Tests
             Assert.Same(carrier, flag.ownerPentity);
             Assert.Null(client.flagAttached);
             Assert.Equal("Other grabbed blue flag!", Game.s.informText.text);
-            Assert.True(flag.icon.activeSelf && flag.tf.Find("Trail").gameObject.activeSelf);
+            Assert.True(flag.icon.activeSelf && !flag.tf.Find("Trail").gameObject.activeSelf);
             Assert.Equal(new Vector3(10, 2, 5), flag.tf.position);
             Assert.Contains("rpcDropFlag(blue) -> Others", PhotonCloud.SentRpcs);
             Assert.Single(PhotonCloud.SentRpcs, r => r.StartsWith("rpcGrabFlag"));

@@ -18,6 +18,7 @@ namespace Tests
         {
             PlayerPrefs.SetInt("ScreenResolutionIndexPlusOne", 2);
             PlayerPrefs.SetString("nickname", "x");
+            Screen.SetResolution(1920, 1080, true);
             H.Menu();
             SplashUI ui = SplashUI.s;
             Assert.False(ui.panel_Tabs.activeSelf);
@@ -25,15 +26,18 @@ namespace Tests
             Assert.Equal(16, ui.inputField_NewNickname.GetComponent<InputField>().characterLimit);
             Assert.Equal(new[] { "1280x720", "1600x900", "1920x1080" }, ui.ResolutionD.options.Select(o => o.text));
             Assert.Equal(1, ui.ResolutionD.value);
-            ui.ResolutionD.value = 0;
-            Assert.Equal(1, PlayerPrefs.GetInt("ScreenResolutionIndexPlusOne"));
+            Assert.Equal(1600, Screen.width);
             Assert.NotNull(ui.bLobby.GetComponent<PointerEventsController>());
-            ui.bFullscreen.onClick.Invoke();
-            Assert.Equal(1280, Screen.width);
             Assert.False(ui.bFullscreen.gameObject.activeSelf);
             Screen.fullScreen = false;
             H.Frames(1.1f);
             Assert.True(ui.bFullscreen.gameObject.activeSelf);
+            ui.ResolutionD.value = 0;
+            Assert.Equal(1, PlayerPrefs.GetInt("ScreenResolutionIndexPlusOne"));
+            Assert.Equal(1600, Screen.width);
+            ui.bFullscreen.onClick.Invoke();
+            Assert.Equal(1280, Screen.width);
+            Assert.False(ui.bFullscreen.gameObject.activeSelf);
 
             ui.bPlayAsGuest.onClick.Invoke();
             H.Until(() => phpLogin.logged);

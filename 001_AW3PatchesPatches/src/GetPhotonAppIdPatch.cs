@@ -71,7 +71,7 @@ namespace AW3Patches.Patches
                     "GetPhotonAppIdPatch: values.Length={0}, values[2] (server's newestVersion)=\"{1}\"",
                     values.Length, values.Length > 2 ? values[2] : "<n/a>"));
 
-                if (values.Length > 1)
+                if (values.Length > 2)
                 {
                     byte[] theC = phpLogin.FromHexString("0000000000000000000000000000000000000000000000000000000000000000");
                     byte[] theD = phpLogin.FromHexString("00000000000000000000000000000000");

@@ -61,6 +61,7 @@ namespace AW3Patches.Patches
             // whatever text() returns.
             yield return www.SendWebRequest();
             CrashSafeLog.Write("ModerationReport: " + banType + " report for \"" + offender.nickname + "\" -> " + www.text());
+            www.Dispose();
         }
 
         /// <summary>
@@ -92,6 +93,7 @@ namespace AW3Patches.Patches
             UnityWebRequest www = UnityWebRequest.Post(phpLogin.URL_reportPlayer, reportForm);
             yield return www.SendWebRequest();
             CrashSafeLog.Write("ModerationReport: banChatLobby report for \"" + offenderNickname + "\" -> " + www.text());
+            www.Dispose();
         }
 
         /// <summary>
@@ -127,6 +129,7 @@ namespace AW3Patches.Patches
             UnityWebRequest www = UnityWebRequest.Post(phpLogin.URL_reportPlayer, reportForm);
             yield return www.SendWebRequest();
             CrashSafeLog.Write("ModerationReport: kick report for \"" + offender.nickname + "\" -> " + www.text());
+            www.Dispose();
 
             // the kick follows regardless of the response body
             KickViaPhoton(offender);

@@ -43,6 +43,7 @@ namespace AW3Patches.Patches
             {
                 Plugin.Logger.LogWarning("RoomChatLogging: logRoomChat did not confirm success (response=\"" + mgExtensions.text(www) + "\", error=" + www.error + ")");
             }
+            www.Dispose();
         }
     }
 

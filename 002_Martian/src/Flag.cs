@@ -215,10 +215,8 @@ namespace Martian
                 //*** semitransparent for other players
                 clothMaterial.color = new Color(clothMaterial.color.r, clothMaterial.color.g, clothMaterial.color.b, 0.2f);
 
-                // Here the trail is switched on, not off, for carriers other than the local
-                // player.
                 if (hideTrailWhileGrabbed)
-                    trailFX.SetActive(true);
+                    trailFX.SetActive(false);
             }
 
 

@@ -127,19 +127,15 @@ namespace Martian
 				});
 			}
 
-			// The button is only wired while windowed and enabled. After leaving fullscreen,
-			// slowUpdate shows it again within a second.
-			if (Game.s.fullscreenBtnEnabled && Screen.fullScreen == false)
-			{
-				bFullscreen.onClick.AddListener(() => {
-					g.applyPlayerPreferredScreenResolutionToFullScreen();
-					bFullscreen.gameObject.SetActive(false);
-				});
-
-			} else
-			{
+			// The button is always wired but only shown while windowed and enabled. After leaving
+			// fullscreen, slowUpdate shows it again within a second.
+			bFullscreen.onClick.AddListener(() => {
+				g.applyPlayerPreferredScreenResolutionToFullScreen();
 				bFullscreen.gameObject.SetActive(false);
-			}
+			});
+
+			if (!Game.s.fullscreenBtnEnabled || Screen.fullScreen)
+				bFullscreen.gameObject.SetActive(false);
 
 			if (g == null)
 				return;

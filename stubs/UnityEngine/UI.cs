@@ -194,7 +194,7 @@ namespace UnityEngine.Networking
 
     public class UnityWebRequestAsyncOperation : AsyncOperation { }
 
-    public class UnityWebRequest
+    public class UnityWebRequest : IDisposable
     {
         readonly HttpCall call = new HttpCall();
         readonly HttpRequestMessage request;
@@ -225,5 +225,7 @@ namespace UnityEngine.Networking
             call.Start(request);
             return new UnityWebRequestAsyncOperation { done = () => call.isDone };
         }
+
+        public void Dispose() => request.Dispose();
     }
 }
