@@ -8,7 +8,7 @@ using Martian;
 using UnityEngine;
 
 namespace AW3Patches {
-    [BepInPlugin("quadaria.airwars3.patches", "AirWars3 Security Patches", "0.1.0")]
+    [BepInPlugin(MyPluginInfo.PLUGIN_GUID, MyPluginInfo.PLUGIN_NAME, MyPluginInfo.PLUGIN_VERSION)]
     public class Plugin : BaseUnityPlugin {
         internal static ManualLogSource Logger;
         internal static Plugin Instance;
@@ -32,7 +32,7 @@ namespace AW3Patches {
         private void Awake() {
             Instance = this;
             Logger = base.Logger;
-            Logger.LogInfo("AirWars3 Security Patches 0.1.0 loaded - Awake() entered");
+            Logger.LogInfo($"{MyPluginInfo.PLUGIN_NAME} {MyPluginInfo.PLUGIN_VERSION} loaded - Awake() entered");
 
             ExitCrashDiagnosticsEnabled = Config.Bind("Diagnostics", "ExitCrashDiagnosticsEnabled", true,
                 "When true, logs round-transition/leave-room breadcrumbs to ExitCrashDiagnostic.log (flushed per line) while chasing the abrupt-exit-after-a-round bug. See planning/release161.md §7.");
@@ -78,7 +78,7 @@ namespace AW3Patches {
             // A failure in PatchAll is logged and swallowed, so the Start*IfEnabled calls below
             // still run even when no patches were applied.
             try {
-                var harmony = new Harmony("quadaria.airwars3.patches");
+                var harmony = new Harmony(MyPluginInfo.PLUGIN_GUID);
                 harmony.PatchAll(System.Reflection.Assembly.GetExecutingAssembly());
 
                 // Listing every patched method gives a way to tell from the log whether a given

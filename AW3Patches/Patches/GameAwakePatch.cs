@@ -7,7 +7,7 @@ namespace AW3Patches.Patches {
         private static void Postfix(Game __instance) {
             // This overwrites whatever Game.Awake assigned. Only the displayed version changes
             // here.
-            Game.displayVersion = "161";
+            Game.displayVersion = VersionInfo.HardcodedDisplayVersion;
             Plugin.Logger.LogInfo($"GameAwakePatch.Postfix ran - gameVersion={Game.gameVersion}, displayVersion={Game.displayVersion}, playMode={Game.playMode}, isPlayLevel={__instance.isPlayLevel}");
         }
     }

@@ -20,7 +20,7 @@ namespace AW3Patches.Patches
         /// <summary>
         /// Sent verbatim as the subVersion form field on every patched login.
         /// </summary>
-        private const string SubVersion = "20260918_1800";
+        private const string SubVersion = VersionInfo.HardcodedSubVersion;
 
         private static MethodBase TargetMethod()
             // target the compiler-generated state machine's MoveNext(), not Login() itself -

@@ -144,7 +144,7 @@ namespace AW3Patches.Patches
             {
                 _exitTriggered = true;
                 CrashSafeLog.Write($"PostRoundBanCheck: (source #{count}) server returned \"{BannedResponse}\" on {www.url} - account is banned, forcing exit.");
-                Plugin.Logger.LogWarning("PostRoundBanCheck: server returned \"dberror-8\" - account is banned, forcing exit.");
+                Plugin.Logger.LogWarning($"PostRoundBanCheck: server returned \"{BannedResponse}\" - account is banned, forcing exit.");
 
                 if (Game.s != null)
                 {
