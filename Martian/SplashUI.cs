@@ -427,13 +427,13 @@ namespace Martian
 			// The slider is the fraction of the current level's range already earned. With
 			// thresholds 1,000 and 1,500 and 1,200 XP, it reads 200 / 500 = 0.4.
 			int xpAtPreviousLevel = Game.calcXPNeededForLevel(phpLogin.curLevel);
-			int xpLeftBeforeNextLevel = phpLogin.xp - xpAtPreviousLevel;
+			int xpEarnedThisLevel = phpLogin.xp - xpAtPreviousLevel;
 			int xpLevelRange = phpLogin.xpNeeded - xpAtPreviousLevel;
 
 			if (slider_XP)
 			{
 				slider_XP.gameObject.SetActive(true);
-				slider_XP.value = (float)xpLeftBeforeNextLevel / (float)xpLevelRange;
+				slider_XP.value = (float)xpEarnedThisLevel / xpLevelRange;
 			}
 		}
 	}

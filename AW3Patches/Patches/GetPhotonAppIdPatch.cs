@@ -73,9 +73,9 @@ namespace AW3Patches.Patches
 
                 if (values.Length > 2)
                 {
-                    byte[] theC = phpLogin.FromHexString("0000000000000000000000000000000000000000000000000000000000000000");
-                    byte[] theD = phpLogin.FromHexString("00000000000000000000000000000000");
-                    string decryptedId = phpLogin.DecryptMessage(values[0], theC, theD);
+                    byte[] key = phpLogin.FromHexString("0000000000000000000000000000000000000000000000000000000000000000");
+                    byte[] iv = phpLogin.FromHexString("00000000000000000000000000000000");
+                    string decryptedId = phpLogin.DecryptMessage(values[0], key, iv);
 
                     PhotonNetwork.PhotonServerSettings.AppID = decryptedId;
 
@@ -83,9 +83,9 @@ namespace AW3Patches.Patches
                         (CloudRegionCode)GetCloudRegionByNameMethod.Invoke(self, new object[] { values[1] });
                     
                     Plugin.Logger.LogInfo(
-                        "GetPhotonAppIdPatch: VersionInfo.HardcodedPcVersion=\"161\""
+                        "GetPhotonAppIdPatch: VersionInfo.HardcodedPcVersion=\"" + VersionInfo.HardcodedPcVersion + "\""
                     );
-                    int thisVersion = int.Parse("161");
+                    int thisVersion = int.Parse(VersionInfo.HardcodedPcVersion);
                     int newestVersion = int.Parse(values[2]);
 
                     Plugin.Logger.LogInfo(

@@ -18,9 +18,9 @@ namespace AW3Patches.Patches
         // Matched by declared name and parameter TYPES only (appId, gameVersion are both plain System.String).
         private static MethodBase TargetMethod()
         {
-            System.Type serverType = AccessTools.TypeByName("NetworkingPeer");
+            System.Type peerType = AccessTools.TypeByName("NetworkingPeer");
             return AccessTools.Method(
-                serverType,
+                peerType,
                 "SetApp",
                 new System.Type[] { typeof(string), typeof(string) }
             );

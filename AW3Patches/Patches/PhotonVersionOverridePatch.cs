@@ -5,7 +5,7 @@ using UnityEngine;
 namespace AW3Patches.Patches
 {
     /// <summary>
-    /// Optional runtime Photon version override, off by default. The baked-in
+    /// Optional runtime Photon version override, on by default. The baked-in
     /// GameData.settings.photonVersion is always logged.
     /// </summary>
     [HarmonyPatch(typeof(GameData), "Awake")]

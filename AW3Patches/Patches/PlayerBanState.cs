@@ -30,14 +30,14 @@ namespace AW3Patches.Patches
 
         internal static string FormatExpiresOneHourFromNow()
         {
-            DateTime now = DateTime.UtcNow.AddHours(1);
-            return now.ToString(TimestampFormat, CultureInfo.InvariantCulture);
+            DateTime expires = DateTime.UtcNow.AddHours(1);
+            return expires.ToString(TimestampFormat, CultureInfo.InvariantCulture);
         }
 
         internal static string FormatExpiresOneDayFromNow()
         {
-            DateTime now = DateTime.UtcNow.AddDays(1);
-            return now.ToString(TimestampFormat, CultureInfo.InvariantCulture);
+            DateTime expires = DateTime.UtcNow.AddDays(1);
+            return expires.ToString(TimestampFormat, CultureInfo.InvariantCulture);
         }
 
         /// <summary>True if <paramref name="ban"/> is non-null, has an expires value, and that value is still in the future.</summary>

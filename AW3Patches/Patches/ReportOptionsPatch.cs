@@ -15,20 +15,20 @@ namespace AW3Patches.Patches
     internal static class ReportOptionsPatch
     {
         // Display text and the report type sent with it.
-        private static readonly System.Collections.Generic.KeyValuePair<string, string>[] Reasons =
-            new System.Collections.Generic.KeyValuePair<string, string>[]
+        private static readonly KeyValuePair<string, string>[] Reasons =
+            new KeyValuePair<string, string>[]
             {
-                new System.Collections.Generic.KeyValuePair<string, string>("Is Causing Trouble", "cheating"),
-                new System.Collections.Generic.KeyValuePair<string, string>("Not Cool", "notcool"),
-                new System.Collections.Generic.KeyValuePair<string, string>("Sus", "sus")
+                new KeyValuePair<string, string>("Is Causing Trouble", "cheating"),
+                new KeyValuePair<string, string>("Not Cool", "notcool"),
+                new KeyValuePair<string, string>("Sus", "sus")
             };
 
         // Moderator-only ban actions, shown only when SuperChat.s.isMod is set.
-        private static readonly System.Collections.Generic.KeyValuePair<string, string>[] ModOnlyBanReasons =
-            new System.Collections.Generic.KeyValuePair<string, string>[]
+        private static readonly KeyValuePair<string, string>[] ModOnlyBanReasons =
+            new KeyValuePair<string, string>[]
             {
-                new System.Collections.Generic.KeyValuePair<string, string>("Room Ban", "banRoomEntry"),
-                new System.Collections.Generic.KeyValuePair<string, string>("Chat Ban", "banChatGame")
+                new KeyValuePair<string, string>("Room Ban", "banRoomEntry"),
+                new KeyValuePair<string, string>("Chat Ban", "banChatGame")
             };
 
         private static bool Prefix(ReportPanel __instance, Martian.Player confirmPlayer)

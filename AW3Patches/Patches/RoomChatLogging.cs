@@ -39,9 +39,9 @@ namespace AW3Patches.Patches
 
             // Any reply other than the exact text "success" counts as a failure, but the only
             // result is a warning; the line is never resent.
-            if (mgExtensions.hasError(www) || !string.Equals(mgExtensions.text(www), "success"))
+            if (www.hasError() || !string.Equals(www.text(), "success"))
             {
-                Plugin.Logger.LogWarning("RoomChatLogging: logRoomChat did not confirm success (response=\"" + mgExtensions.text(www) + "\", error=" + www.error + ")");
+                Plugin.Logger.LogWarning("RoomChatLogging: logRoomChat did not confirm success (response=\"" + www.text() + "\", error=" + www.error + ")");
             }
             www.Dispose();
         }

@@ -16,7 +16,7 @@ namespace AW3Patches.Patches
         private const float IntervalSeconds = 5f;
 
         /// <summary>
-        /// Starts the periodic reporting coroutine if the [Telemetry] Enabled setting is on.
+        /// Starts the periodic reporting coroutine if the [Telemetry] TelemetryEnabled setting is on.
         /// </summary>
         internal static void StartIfEnabled()
         {
